@@ -127,8 +127,8 @@ internal sealed class TwitchConnectionService : IDisposable
     {
         lock (_lock)
         {
+            Disconnect(false);
             _disposed = true;
-            Stop();
         }
     }
 

@@ -71,8 +71,36 @@ public static class Host
         bot.AddComponent<Bot>();
         bot.GetComponent<Character>().isBot = true;
         new GameObject("BotSpawner", typeof(BotSpawner)).GetComponent<BotSpawner>().botPrefab = bot;
+        StockItems();
+        LootData.PopulateLootData();
         EngineLoop.Frame();
         return local;
+    }
+
+    /// <summary>The game's item database: a few stock items, with their loot odds and network prefabs.</summary>
+    public static ItemDatabase StockItems()
+    {
+        var database = new GameObject("ItemDatabase").AddComponent<ItemDatabase>();
+        var stock = new (string Name, Rarity Rarity, SpawnPool Pool)[]
+        {
+            ("Bandages", Rarity.Common, SpawnPool.Luggage), ("Rope Spool", Rarity.Uncommon, SpawnPool.Luggage),
+            ("Energy Drink", Rarity.Common, SpawnPool.Luggage), ("Flare", Rarity.Uncommon, SpawnPool.Luggage | SpawnPool.Beach),
+            ("Climbing Piton", Rarity.Rare, SpawnPool.Luggage), ("Antidote", Rarity.Rare, SpawnPool.LuggageAncient),
+            ("Marshmallow", Rarity.Common, SpawnPool.Beach), ("Ancient Idol", Rarity.Mythic, SpawnPool.LuggageAncient),
+        };
+        for (int i = 0; i < stock.Length; i++)
+        {
+            GameObject prefab = GameObject.CreatePrefab(stock[i].Name, typeof(PhotonView), typeof(Item), typeof(LootData), typeof(ItemCooking), typeof(Collider));
+            var item = prefab.GetComponent<Item>();
+            item.itemID = (ushort)(i + 1);
+            item.UIData.itemName = stock[i].Name;
+            item.UIData.icon = new Texture2D(64, 64) { name = stock[i].Name + " icon" };
+            prefab.GetComponent<LootData>().Rarity = stock[i].Rarity;
+            prefab.GetComponent<LootData>().spawnLocations = stock[i].Pool;
+            database.itemLookup[item.itemID] = item;
+            PhotonNetwork.PrefabPool.ResourceCache["0_Items/" + stock[i].Name] = prefab;
+        }
+        return database;
     }
 
     /// <summary>A player standing at position; a remote one when owner is another client's player.</summary>

@@ -27,9 +27,17 @@ public sealed class ItemInstanceData
     }
 }
 
+[Serializable]
+public sealed class ItemUIData
+{
+    public string itemName;
+    public Texture2D icon;
+}
+
 public partial class Item : MonoBehaviourPun
 {
     public ushort itemID;
+    public ItemUIData UIData = new ItemUIData();
     public ItemInstanceData data;
     public Action OnPrimaryFinishedCast;
 
@@ -76,4 +84,16 @@ public partial class LootData : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ValidateSpawnPoolDictionary(Dictionary<ushort, int> spawnPool) { }
+}
+
+/// <summary>Every item the game knows, by id; its prefabs are in Photon's pool as "0_Items/" + name.</summary>
+public class ItemDatabase : Zorro.Core.Singleton<ItemDatabase>
+{
+    public Dictionary<ushort, Item> itemLookup = new Dictionary<ushort, Item>();
+
+    public static bool TryGetItem(ushort itemID, out Item item)
+    {
+        item = null;
+        return Instance != null && Instance.itemLookup.TryGetValue(itemID, out item);
+    }
 }

@@ -26,7 +26,7 @@ public sealed class TwitchStandIn : IDisposable
 
     private sealed class Device { public string Code, UserCode, ClientId, Login; public DateTime Expires; public bool Denied; }
     private sealed class Token { public string Access, Refresh, ClientId, UserId, Login; public bool Expired; }
-    private sealed class Session { public string Id; public WebSocket Socket; public readonly SemaphoreSlim Gate = new(1, 1); }
+    private sealed class Session { public string Id; public WebSocket Socket; public HttpListenerResponse Response; public readonly SemaphoreSlim Gate = new(1, 1); }
     private sealed record Subscription(string Id, string SessionId, string BroadcasterId, string RewardId);
 
     private readonly object _lock = new();
@@ -101,7 +101,7 @@ public sealed class TwitchStandIn : IDisposable
     /// <summary>Drops every EventSub WebSocket, as a network failure would.</summary>
     public void CloseSessions()
     {
-        lock (_lock) foreach (Session session in _sessions.Values) session.Socket.Abort();
+        lock (_lock) foreach (Session session in _sessions.Values) session.Response.Abort();
     }
 
     /// <summary>A viewer redeems the reward (by title or id) with text; null when no such reward.</summary>
@@ -160,7 +160,7 @@ public sealed class TwitchStandIn : IDisposable
         HttpListenerRequest request = context.Request;
         if (request.Url.AbsolutePath == "/ws" && request.IsWebSocketRequest)
         {
-            await RunSessionAsync((await context.AcceptWebSocketAsync(null)).WebSocket);
+            await RunSessionAsync((await context.AcceptWebSocketAsync(null)).WebSocket, context.Response);
             return;
         }
         string text = await new StreamReader(request.InputStream).ReadToEndAsync();
@@ -273,9 +273,9 @@ public sealed class TwitchStandIn : IDisposable
         return Fail(404, "Not Found");
     }
 
-    private async Task RunSessionAsync(WebSocket socket)
+    private async Task RunSessionAsync(WebSocket socket, HttpListenerResponse response)
     {
-        var session = new Session { Id = NewId(), Socket = socket };
+        var session = new Session { Id = NewId(), Socket = socket, Response = response };
         lock (_lock) _sessions[session.Id] = session;
         using var ended = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
         await SendAsync(session, "session_welcome", new JsonObject
