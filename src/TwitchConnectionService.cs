@@ -174,7 +174,7 @@ internal sealed class TwitchConnectionService : IDisposable
         var body = new JObject { ["status"] = fulfilled ? "FULFILLED" : "CANCELED" };
         Task.Run(async () =>
         {
-            try { await HelixAsync(new HttpMethod("PATCH"), path, body, token); }
+            try { await HelixAsync(HttpMethod.Patch, path, body, token); }
             catch (Exception ex)
             {
                 if (!token.IsCancellationRequested)
@@ -320,7 +320,7 @@ internal sealed class TwitchConnectionService : IDisposable
                 (bool?)cooldownSetting?["is_enabled"] != cooldown > 0 ||
                 cooldown > 0 && (int?)cooldownSetting?["global_cooldown_seconds"] != cooldown)
             {
-                reward = (await HelixAsync(new HttpMethod("PATCH"), path + "&id=" + reward["id"], settings, token))["data"][0];
+                reward = (await HelixAsync(HttpMethod.Patch, path + "&id=" + reward["id"], settings, token))["data"][0];
                 result = "updated";
             }
             lock (_lock)

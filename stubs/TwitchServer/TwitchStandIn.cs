@@ -1,13 +1,12 @@
 // Stand-in for Twitch, on 127.0.0.1 only, all in memory: the OAuth device code flow and tokens
 // (/oauth2), Helix custom rewards, redemptions and EventSub subscriptions (/helix) and the EventSub
 // WebSocket (/ws). The host plays the streamer and viewers through Activate, Deny, Redeem and
-// ExpireAccessTokens, also over HTTP for curl: POST /activate?user_code=&login=, /deny?user_code=,
-// /redeem?reward=&viewer=&input=, /expire; GET /state lists rewards and redemptions.
+// ExpireAccessTokens, also over HTTP for curl (-d ""): POST /activate?user_code=&login=, /deny?user_code=,
+// /redeem?reward=&viewer=&input=, /expire.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Web;
 
@@ -26,12 +25,12 @@ public sealed class TwitchStandIn : IDisposable
 
     private sealed class Device { public string Code, UserCode, ClientId, Login; public DateTime Expires; public bool Denied; }
     private sealed class Token { public string Access, Refresh, ClientId, UserId, Login; public bool Expired; }
-    private sealed class Session { public string Id; public WebSocket Socket; public HttpListenerResponse Response; public readonly SemaphoreSlim Gate = new(1, 1); }
+    private sealed class Session { public string Id; public WebSocket Socket; public HttpListenerResponse Response; public SemaphoreSlim Gate = new(1, 1); }
     private sealed record Subscription(string Id, string SessionId, string BroadcasterId, string RewardId);
 
+    private const string RedemptionAdd = "channel.channel_points_custom_reward_redemption.add";
     private readonly object _lock = new();
     private readonly HttpListener _listener = new();
-    private readonly CancellationTokenSource _stop = new();
     private readonly List<Device> _devices = new();
     private readonly List<Token> _tokens = new();
     private readonly Dictionary<string, string> _users = new();
@@ -45,7 +44,14 @@ public sealed class TwitchStandIn : IDisposable
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
-        _ = Task.Run(ListenAsync);
+        Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context = await _listener.GetContextAsync();
+                _ = Task.Run(() => HandleAsync(context));
+            }
+        });
     }
 
     public string BaseUrl { get; }
@@ -54,6 +60,9 @@ public sealed class TwitchStandIn : IDisposable
     public int KeepaliveSeconds { get; set; } = 10;
     /// <summary>The user code of the latest device code request, for the host to activate.</summary>
     public string LatestUserCode { get; private set; }
+    public IReadOnlyList<Reward> Rewards { get { lock (_lock) return _rewards.ToList(); } }
+    public IReadOnlyList<Redemption> Redemptions { get { lock (_lock) return _redemptions.ToList(); } }
+    public int SubscriptionCount { get { lock (_lock) return _subscriptions.Count; } }
 
     public static TwitchStandIn Start(int port = 0)
     {
@@ -66,10 +75,6 @@ public sealed class TwitchStandIn : IDisposable
         }
         return new TwitchStandIn(port);
     }
-
-    public IReadOnlyList<Reward> Rewards { get { lock (_lock) return _rewards.ToList(); } }
-    public IReadOnlyList<Redemption> Redemptions { get { lock (_lock) return _redemptions.ToList(); } }
-    public int SubscriptionCount { get { lock (_lock) return _subscriptions.Count; } }
 
     /// <summary>The streamer approves the user code as <paramref name="login"/>; false when unknown or expired.</summary>
     public bool Activate(string userCode, string login)
@@ -113,46 +118,25 @@ public sealed class TwitchStandIn : IDisposable
             if (reward == null) return null;
             var redemption = new Redemption { Id = NewId(), RewardId = reward.Id, Viewer = viewer, UserInput = userInput, Status = "UNFULFILLED" };
             _redemptions.Add(redemption);
-            string broadcaster = _users.First(u => u.Value == reward.BroadcasterId).Key;
-            var item = new JsonObject
-            {
-                ["id"] = redemption.Id, ["broadcaster_user_id"] = reward.BroadcasterId, ["broadcaster_user_login"] = broadcaster,
-                ["broadcaster_user_name"] = broadcaster, ["user_id"] = UserId(viewer.ToLowerInvariant()),
-                ["user_login"] = viewer.ToLowerInvariant(), ["user_name"] = viewer, ["user_input"] = userInput, ["status"] = "unfulfilled",
-                ["reward"] = new JsonObject { ["id"] = reward.Id, ["title"] = reward.Title, ["cost"] = reward.Cost, ["prompt"] = reward.Prompt },
-                ["redeemed_at"] = DateTime.UtcNow.ToString("o")
-            };
-            foreach (Subscription sub in _subscriptions.Where(s => s.BroadcasterId == reward.BroadcasterId && (s.RewardId == null || s.RewardId == reward.Id)))
-            {
-                var payload = new JsonObject
+            foreach (Subscription sub in _subscriptions.Where(s => s.BroadcasterId == reward.BroadcasterId && (s.RewardId ?? reward.Id) == reward.Id))
+                _ = SendAsync(_sessions[sub.SessionId], "notification", new JsonObject
                 {
-                    ["subscription"] = new JsonObject { ["id"] = sub.Id, ["status"] = "enabled", ["type"] = RedemptionAdd, ["version"] = "1" },
-                    ["event"] = item.DeepClone()
-                };
-                _ = SendAsync(_sessions[sub.SessionId], "notification", payload);
-            }
+                    ["subscription"] = ToJson(sub),
+                    ["event"] = new JsonObject
+                    {
+                        ["id"] = redemption.Id, ["broadcaster_user_id"] = reward.BroadcasterId, ["user_login"] = viewer.ToLowerInvariant(),
+                        ["user_name"] = viewer, ["user_input"] = userInput, ["status"] = "unfulfilled",
+                        ["reward"] = new JsonObject { ["id"] = reward.Id, ["title"] = reward.Title, ["cost"] = reward.Cost }
+                    }
+                });
             return redemption;
         }
     }
 
     public void Dispose()
     {
-        _stop.Cancel();
         CloseSessions();
         _listener.Close();
-    }
-
-    private const string RedemptionAdd = "channel.channel_points_custom_reward_redemption.add";
-
-    private async Task ListenAsync()
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => HandleAsync(context));
-        }
     }
 
     private async Task HandleAsync(HttpListenerContext context)
@@ -164,18 +148,17 @@ public sealed class TwitchStandIn : IDisposable
             return;
         }
         string text = await new StreamReader(request.InputStream).ReadToEndAsync();
-        var form = HttpUtility.ParseQueryString(request.ContentType?.StartsWith("application/x-www-form-urlencoded") == true ? text : "");
-        JsonNode json = request.ContentType?.StartsWith("application/json") == true ? JsonNode.Parse(text) : null;
+        bool isJson = request.ContentType?.StartsWith("application/json") == true;
+        var form = HttpUtility.ParseQueryString(isJson ? "" : text);
         (int status, JsonNode body) result;
         try
         {
-            lock (_lock) result = Route(request, name => form[name] ?? request.QueryString[name], json);
+            lock (_lock) result = Route(request, name => form[name] ?? request.QueryString[name], isJson ? JsonNode.Parse(text) : null);
         }
         catch (Exception ex) { result = Fail(400, ex.Message); }
         context.Response.StatusCode = result.status;
         context.Response.ContentType = "application/json";
-        byte[] bytes = Encoding.UTF8.GetBytes(result.body?.ToJsonString() ?? "");
-        await context.Response.OutputStream.WriteAsync(bytes);
+        await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(result.body?.ToJsonString() ?? ""));
         context.Response.Close();
     }
 
@@ -190,8 +173,6 @@ public sealed class TwitchStandIn : IDisposable
             case "POST /redeem":
                 Redemption made = Redeem(p("reward") ?? "[PEAK] Cannon Launch", p("viewer") ?? "viewer", p("input") ?? "");
                 return made == null ? Fail(404, "unknown reward") : Ok(new JsonObject { ["id"] = made.Id });
-            case "GET /state":
-                return Ok(JsonSerializer.SerializeToNode(new { rewards = _rewards, redemptions = _redemptions }, new JsonSerializerOptions { IncludeFields = true }));
             case "POST /oauth2/device":
                 if (string.IsNullOrEmpty(p("client_id"))) return Fail(400, "missing client_id");
                 var device = new Device
@@ -225,76 +206,69 @@ public sealed class TwitchStandIn : IDisposable
                 Token known = Authorized(request);
                 return known == null ? Fail(401, "invalid access token") : Ok(new JsonObject
                 {
-                    ["client_id"] = known.ClientId, ["login"] = known.Login, ["user_id"] = known.UserId, ["expires_in"] = 14400,
-                    ["scopes"] = new JsonArray("channel:read:redemptions", "channel:manage:redemptions")
+                    ["client_id"] = known.ClientId, ["login"] = known.Login, ["user_id"] = known.UserId, ["expires_in"] = 14400, ["scopes"] = Scopes()
                 });
         }
         Token user = Authorized(request);
         if (user == null || user.ClientId != request.Headers["Client-Id"]) return Fail(401, "Invalid OAuth token");
-        if (route != "POST /helix/eventsub/subscriptions" && p("broadcaster_id") != user.UserId)
-            return Fail(403, "The ID in broadcaster_id must match the user ID found in the request's OAuth token.");
-        Reward reward = _rewards.Find(r => r.BroadcasterId == user.UserId && r.Id == (p("reward_id") ?? p("id")));
-        switch (route)
+        if (route == "POST /helix/eventsub/subscriptions")
         {
-            case "GET /helix/channel_points/custom_rewards":
-                bool manageable = p("only_manageable_rewards") == "true";
-                return Ok(Data(_rewards.Where(r => r.BroadcasterId == user.UserId && (!manageable || r.ClientId == user.ClientId)).Select(ToJson)));
-            case "POST /helix/channel_points/custom_rewards":
-                if (_rewards.Any(r => r.BroadcasterId == user.UserId && r.Title == (string)json?["title"]))
-                    return Fail(400, "CREATE_CUSTOM_REWARD_DUPLICATE_REWARD");
-                reward = new Reward { Id = NewId(), BroadcasterId = user.UserId, ClientId = user.ClientId };
-                Apply(reward, json);
-                if (reward.Title == "" || reward.Cost < 1) return Fail(400, "title and cost are required");
-                _rewards.Add(reward);
-                return Ok(Data(new[] { ToJson(reward) }));
-            case "PATCH /helix/channel_points/custom_rewards":
-                if (reward == null) return Fail(404, "Not Found");
-                if (reward.ClientId != user.ClientId) return Fail(403, "The ID in the Client-Id header must match the client ID used to create the custom reward.");
-                Apply(reward, json);
-                return Ok(Data(new[] { ToJson(reward) }));
-            case "PATCH /helix/channel_points/custom_rewards/redemptions":
-                if (reward == null) return Fail(404, "Not Found");
-                if (reward.ClientId != user.ClientId) return Fail(403, "The ID in the Client-Id header must match the client ID used to create the custom reward.");
-                string status = (string)json?["status"];
-                if (status != "FULFILLED" && status != "CANCELED") return Fail(400, "status must be FULFILLED or CANCELED");
-                Redemption redemption = _redemptions.Find(r => r.Id == p("id") && r.RewardId == reward.Id && r.Status == "UNFULFILLED");
-                if (redemption == null) return Fail(404, "Not Found");
-                redemption.Status = status;
-                return Ok(Data(new[] { new JsonObject { ["id"] = redemption.Id, ["status"] = status, ["user_input"] = redemption.UserInput } }));
-            case "POST /helix/eventsub/subscriptions":
-                string session = (string)json?["transport"]?["session_id"];
-                if ((string)json?["type"] != RedemptionAdd || (string)json?["version"] != "1") return Fail(400, "unsupported subscription type");
-                if (session == null || !_sessions.ContainsKey(session)) return Fail(400, "The websocket session does not exist or has already disconnected.");
-                if ((string)json["condition"]?["broadcaster_user_id"] != user.UserId) return Fail(403, "subscription missing proper authorization");
-                var sub = new Subscription(NewId(), session, user.UserId, (string)json["condition"]["reward_id"]);
-                _subscriptions.Add(sub);
-                return (202, Data(new[] { new JsonObject { ["id"] = sub.Id, ["status"] = "enabled", ["type"] = RedemptionAdd, ["version"] = "1" } }));
+            string session = (string)json?["transport"]?["session_id"];
+            if ((string)json?["type"] != RedemptionAdd || (string)json["version"] != "1") return Fail(400, "unsupported subscription type");
+            if (session == null || !_sessions.ContainsKey(session)) return Fail(400, "unknown websocket session");
+            if ((string)json["condition"]?["broadcaster_user_id"] != user.UserId) return Fail(403, "wrong broadcaster");
+            var sub = new Subscription(NewId(), session, user.UserId, (string)json["condition"]["reward_id"]);
+            _subscriptions.Add(sub);
+            return (202, Data(ToJson(sub)));
         }
-        return Fail(404, "Not Found");
+        if (p("broadcaster_id") != user.UserId) return Fail(403, "wrong broadcaster");
+        if (route == "GET /helix/channel_points/custom_rewards")
+        {
+            bool manageable = p("only_manageable_rewards") == "true";
+            return Ok(Data(_rewards.Where(r => r.BroadcasterId == user.UserId && (!manageable || r.ClientId == user.ClientId)).Select(ToJson).ToArray()));
+        }
+        Reward reward = _rewards.Find(r => r.BroadcasterId == user.UserId && r.Id == (p("reward_id") ?? p("id")));
+        if (route == "POST /helix/channel_points/custom_rewards")
+        {
+            if (_rewards.Any(r => r.BroadcasterId == user.UserId && r.Title == (string)json?["title"])) return Fail(400, "CREATE_CUSTOM_REWARD_DUPLICATE_REWARD");
+            reward = Apply(new Reward { Id = NewId(), BroadcasterId = user.UserId, ClientId = user.ClientId }, json);
+            if (reward.Title == "" || reward.Cost < 1) return Fail(400, "title and cost are required");
+            _rewards.Add(reward);
+            return Ok(Data(ToJson(reward)));
+        }
+        if (request.HttpMethod != "PATCH" || reward == null) return Fail(404, "Not Found");
+        if (reward.ClientId != user.ClientId) return Fail(403, "reward of another client");
+        if (route == "PATCH /helix/channel_points/custom_rewards") return Ok(Data(ToJson(Apply(reward, json))));
+        string status = (string)json?["status"];
+        Redemption redemption = _redemptions.Find(r => r.Id == p("id") && r.RewardId == reward.Id && r.Status == "UNFULFILLED");
+        if (route != "PATCH /helix/channel_points/custom_rewards/redemptions" || redemption == null) return Fail(404, "Not Found");
+        if (status != "FULFILLED" && status != "CANCELED") return Fail(400, "status must be FULFILLED or CANCELED");
+        redemption.Status = status;
+        return Ok(Data(new JsonObject { ["id"] = redemption.Id, ["status"] = status, ["user_input"] = redemption.UserInput }));
     }
 
+    /// <summary>Welcomes the session, sends keepalives at half the timeout and forgets it when it closes.</summary>
     private async Task RunSessionAsync(WebSocket socket, HttpListenerResponse response)
     {
         var session = new Session { Id = NewId(), Socket = socket, Response = response };
         lock (_lock) _sessions[session.Id] = session;
-        using var ended = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
         await SendAsync(session, "session_welcome", new JsonObject
         {
-            ["session"] = new JsonObject { ["id"] = session.Id, ["status"] = "connected", ["keepalive_timeout_seconds"] = KeepaliveSeconds, ["connected_at"] = DateTime.UtcNow.ToString("o") }
+            ["session"] = new JsonObject { ["id"] = session.Id, ["status"] = "connected", ["keepalive_timeout_seconds"] = KeepaliveSeconds }
         });
+        using var ended = new CancellationTokenSource();
         _ = Task.Run(async () =>
         {
             while (!ended.IsCancellationRequested)
             {
-                try { await Task.Delay(KeepaliveSeconds * 500, ended.Token); }
-                catch (OperationCanceledException) { return; }
+                await Task.Delay(KeepaliveSeconds * 500);
                 await SendAsync(session, "session_keepalive", new JsonObject());
             }
         });
         try
         {
             var buffer = new byte[4096];
-            while ((await socket.ReceiveAsync(buffer, ended.Token)).MessageType != WebSocketMessageType.Close) { }
+            while ((await socket.ReceiveAsync(buffer, default)).MessageType != WebSocketMessageType.Close) { }
         }
         catch (Exception) { }
         ended.Cancel();
@@ -303,16 +277,14 @@ public sealed class TwitchStandIn : IDisposable
             _sessions.Remove(session.Id);
             _subscriptions.RemoveAll(s => s.SessionId == session.Id);
         }
-        socket.Abort();
     }
 
     private static async Task SendAsync(Session session, string type, JsonObject payload)
     {
         var metadata = new JsonObject { ["message_id"] = NewId(), ["message_type"] = type, ["message_timestamp"] = DateTime.UtcNow.ToString("o") };
-        if (type == "notification") { metadata["subscription_type"] = RedemptionAdd; metadata["subscription_version"] = "1"; }
         byte[] bytes = Encoding.UTF8.GetBytes(new JsonObject { ["metadata"] = metadata, ["payload"] = payload }.ToJsonString());
         await session.Gate.WaitAsync();
-        try { await session.Socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None); }
+        try { await session.Socket.SendAsync(bytes, WebSocketMessageType.Text, true, default); }
         catch (Exception) { }
         finally { session.Gate.Release(); }
     }
@@ -323,16 +295,15 @@ public sealed class TwitchStandIn : IDisposable
         _tokens.Add(token);
         return Ok(new JsonObject
         {
-            ["access_token"] = token.Access, ["refresh_token"] = token.Refresh, ["expires_in"] = 14400, ["token_type"] = "bearer",
-            ["scope"] = new JsonArray("channel:read:redemptions", "channel:manage:redemptions")
+            ["access_token"] = token.Access, ["refresh_token"] = token.Refresh, ["expires_in"] = 14400, ["token_type"] = "bearer", ["scope"] = Scopes()
         });
     }
 
+    /// <summary>The live token of an "OAuth" or "Bearer" Authorization header.</summary>
     private Token Authorized(HttpListenerRequest request)
     {
         string header = request.Headers["Authorization"] ?? "";
-        string access = header[(header.IndexOf(' ') + 1)..];
-        return _tokens.Find(t => t.Access == access && !t.Expired);
+        return _tokens.Find(t => t.Access == header[(header.IndexOf(' ') + 1)..] && !t.Expired);
     }
 
     private string UserId(string login)
@@ -341,7 +312,7 @@ public sealed class TwitchStandIn : IDisposable
         return id;
     }
 
-    private static void Apply(Reward reward, JsonNode json)
+    private static Reward Apply(Reward reward, JsonNode json)
     {
         reward.Title = (string)json?["title"] ?? reward.Title;
         reward.Prompt = (string)json?["prompt"] ?? reward.Prompt;
@@ -350,6 +321,7 @@ public sealed class TwitchStandIn : IDisposable
         reward.InputRequired = (bool?)json?["is_user_input_required"] ?? reward.InputRequired;
         reward.CooldownEnabled = (bool?)json?["is_global_cooldown_enabled"] ?? reward.CooldownEnabled;
         reward.CooldownSeconds = (int?)json?["global_cooldown_seconds"] ?? reward.CooldownSeconds;
+        return reward;
     }
 
     private static JsonNode ToJson(Reward r) => new JsonObject
@@ -359,7 +331,11 @@ public sealed class TwitchStandIn : IDisposable
         ["global_cooldown_setting"] = new JsonObject { ["is_enabled"] = r.CooldownEnabled, ["global_cooldown_seconds"] = r.CooldownSeconds }
     };
 
-    private static JsonObject Data(IEnumerable<JsonNode> items) => new() { ["data"] = new JsonArray(items.ToArray()) };
+    private static JsonNode ToJson(Subscription s) =>
+        new JsonObject { ["id"] = s.Id, ["status"] = "enabled", ["type"] = RedemptionAdd, ["version"] = "1" };
+
+    private static JsonArray Scopes() => new("channel:read:redemptions", "channel:manage:redemptions");
+    private static JsonObject Data(params JsonNode[] items) => new() { ["data"] = new JsonArray(items) };
     private static (int, JsonNode) Ok(JsonNode body) => (200, body);
     private static (int, JsonNode) Fail(int status, string message) => (status, new JsonObject { ["status"] = status, ["message"] = message });
     private static string NewId() => Guid.NewGuid().ToString("N");
