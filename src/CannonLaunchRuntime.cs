@@ -1,16 +1,43 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace PeakTwitchIntegration;
 
-// SKELETON: to be replaced by the real implementation.
+/// <summary>
+/// Hosts the Cannon Launch coroutines and draws the on-screen countdowns: reward title, target
+/// player and whole seconds left, in real time, several at once.
+/// </summary>
 internal sealed class CannonLaunchRuntime : MonoBehaviour
 {
-    internal void ShowCountdown(int actorNumber, int seconds, string rewardTitle) { }
-    internal void ClearCountdowns() { }
-}
+    private readonly List<(int Actor, float EndsAt, string Title)> _countdowns = new();
+    private GUIStyle _style;
 
-internal static class FallDamageSafety
-{
-    internal static void Begin(int actorNumber, float seconds, string reason) { }
-    internal static void Clear() { }
+    internal void ShowCountdown(int actorNumber, int seconds, string rewardTitle) =>
+        _countdowns.Add((actorNumber, Time.unscaledTime + seconds, rewardTitle));
+
+    internal void ClearCountdowns() => _countdowns.Clear();
+
+    private void Update() => _countdowns.RemoveAll(countdown => Time.unscaledTime >= countdown.EndsAt);
+
+    private void OnGUI()
+    {
+        if (_countdowns.Count == 0) return;
+        _style ??= new GUIStyle(GUI.skin.box) { fontSize = 28, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        for (int i = 0; i < _countdowns.Count; i++)
+        {
+            var countdown = _countdowns[i];
+            int left = Mathf.CeilToInt(countdown.EndsAt - Time.unscaledTime);
+            GUI.Box(new Rect((Screen.width - 560f) * 0.5f, 120f + i * 70f, 560f, 60f),
+                $"{countdown.Title}: {BestName(countdown.Actor)} in {left}", _style);
+        }
+    }
+
+    /// <summary>The nickname, else the character name, of the actor's character.</summary>
+    private static string BestName(int actorNumber)
+    {
+        if (!PlayerHandler.TryGetCharacter(actorNumber, out Character character) || character == null)
+            return "Player " + actorNumber;
+        string nickName = character.photonView?.Owner?.NickName;
+        return string.IsNullOrWhiteSpace(nickName) ? character.characterName : nickName;
+    }
 }

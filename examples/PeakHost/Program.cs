@@ -59,6 +59,11 @@ public static class Host
         SceneManager.LoadScene("Level_0");
         new GameObject("Ground", typeof(Collider)).GetComponent<Collider>().size = new Vector3(100f, 1f, 100f);
         GameObject.Find("Ground").transform.position = new Vector3(0f, -0.5f, 0f);
+        new GameObject("Beach").transform.position = new Vector3(2f, 0f, 3f);
+        var looks = new GameObject("Customization").AddComponent<Customization>();
+        looks.skins = new[] { new CustomizationOption { color = new Color(0.93f, 0.76f, 0.6f) } };
+        looks.eyes = new[] { new CustomizationOption { texture = new Texture2D(32, 32) { name = "Eyes" } } };
+        looks.mouths = new[] { new CustomizationOption { texture = new Texture2D(32, 32) { name = "Mouth" } } };
         Character local = AddPlayer(localName, Vector3.zero, PhotonNetwork.LocalPlayer);
         Character.localCharacter = local;
         var camera = new GameObject("MainCamera", typeof(MainCamera));
@@ -71,6 +76,10 @@ public static class Host
         bot.AddComponent<Bot>();
         bot.GetComponent<Character>().isBot = true;
         new GameObject("BotSpawner", typeof(BotSpawner)).GetComponent<BotSpawner>().botPrefab = bot;
+        var zombie = CharacterObject("Zombie", true).GetComponent<Character>();
+        zombie.isZombie = zombie.isBot = true;
+        zombie.characterName = "Zombie";
+        PhotonNetwork.PrefabPool.ResourceCache["Zombie"] = zombie.gameObject;
         StockItems();
         LootData.PopulateLootData();
         EngineLoop.Frame();
@@ -203,6 +212,24 @@ public static class Host
         return speaker;
     }
 
+    /// <summary>A talker on that speaker for some seconds, in 20 ms frames: syllables of a 220 Hz tone at the given
+    /// peak over faint noise (about -77 dBFS). Returns what was sent and what is played.</summary>
+    public static (float[] Sent, float[] Played) Talk(Speaker speaker, float peak, float seconds)
+    {
+        VoiceInfo info = speaker.RemoteVoice.VoiceInfo;
+        int frame = info.SamplingRate / 50 * info.Channels;
+        var random = new Random(1);
+        var sent = new float[(int)(seconds * 50) * frame];
+        var played = new float[sent.Length];
+        for (int i = 0; i < sent.Length; i++)
+        {
+            double t = (double)(i / info.Channels) / info.SamplingRate;
+            sent[i] = (float)(peak * Math.Sin(2 * Math.PI * 220 * t) * Math.Max(0, Math.Sin(2 * Math.PI * 3 * t)) + 0.0005 * (random.NextDouble() - 0.5));
+        }
+        for (int i = 0; i < sent.Length; i += frame) speaker.Receive(sent[i..(i + frame)]).CopyTo(played, i);
+        return (sent, played);
+    }
+
     /// <summary>Clicks the shown uGUI button with that object name or label.</summary>
     public static void Click(string nameOrLabel) =>
         Resources.FindObjectsOfTypeAll<Button>().First(b => b.isActiveAndEnabled && b.interactable &&
@@ -225,6 +252,7 @@ public static class Host
             case "hold": Keyboard.Press(Enum.Parse<Key>(rest), true); break;
             case "release": Keyboard.Release(Enum.Parse<Key>(rest)); break;
             case "show": Console.WriteLine(string.Join(Environment.NewLine, GUI.Drawn)); break;
+            case "hud": foreach (TMP_Text text in GUIManager.instance.hudRoot.GetComponentsInChildren<TMP_Text>()) Console.WriteLine(text.text); break;
             case "menu": MainMenu(); break;
             case "level": Level(); break;
             case "pause": PauseMenu(PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.Players.Values.Where(p => !p.IsLocal).ToArray() : Array.Empty<Photon.Realtime.Player>()); break;
@@ -234,8 +262,44 @@ public static class Host
                 var owner = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.AddRemotePlayer(rest) : new Photon.Realtime.Player(Character.AllCharacters.Count + 1, rest, false);
                 AddPlayer(rest, new Vector3(0f, 0f, 1f + 0.2f * Character.AllCharacters.Count), owner);
                 break;
+            case "paused": Console.WriteLine("Paused: " + Object.FindAnyObjectByType<PauseMenuHandler>().isPaused); break;
+            case "audio":
+                GameObject menu = Resources.FindObjectsOfTypeAll<AudioLevels>().Last().gameObject;
+                menu.SetActive(!menu.activeSelf);
+                foreach (AudioLevelSlider row in menu.activeSelf ? menu.GetComponentsInChildren<AudioLevelSlider>() : Array.Empty<AudioLevelSlider>())
+                    Console.WriteLine(string.Join(" | ", row.GetComponentsInChildren<TMP_Text>().Select(t => t.text)) + " | slider " + row.slider.value);
+                foreach (Character c in menu.activeSelf ? Character.AllCharacters : new())
+                    Console.WriteLine(c.characterName + "'s voice plays at " + c.GetComponent<CharacterVoiceHandler>().audioLevel);
+                break;
+            case "volume": Resources.FindObjectsOfTypeAll<AudioLevelSlider>().First(r => r.playerName.text == pair[0]).slider.value = float.Parse(pair[1]); break;
+            case "voice":
+                int[] v = rest.Split(' ').Take(3).Select(int.Parse).ToArray();
+                Speaker speaker = GameObject.Find("Speaker " + v[0])?.GetComponent<Speaker>() ?? Voice(v[0], v[1], v[2]);
+                var (sent, played) = Talk(speaker, float.Parse(rest.Split(' ')[3]), 1.5f);
+                string Db(float[] a) => $"{20 * Math.Log10(Math.Sqrt(a[^(v[1] / 2 * v[2])..].Average(x => x * x))):0.0} dBFS";
+                Console.WriteLine($"Voice #{v[0]}, last 0.5 s: sent {Db(sent)}, played {Db(played)}, peak {played.Max(Math.Abs):0.00}");
+                break;
+            case "unlink": GameObject.Find("Speaker " + rest).GetComponent<Speaker>().Unlink(); Object.Destroy(GameObject.Find("Speaker " + rest)); break;
             case "die": Character.AllCharacters.First(c => c.characterName == rest).Die(); break;
+            case "spectate": MainCameraMovement.specCharacter = Character.AllCharacters.First(c => c.characterName == rest); break;
             case "revive": Character.AllCharacters.First(c => c.characterName == rest).Revive(); break;
+            case "items":
+                foreach (Item i in Resources.FindObjectsOfTypeAll<Item>().Where(i => i.isActiveAndEnabled))
+                    Console.WriteLine($"{i.GetItemName()} #{i.itemID} view {i.photonView.ViewID} at {i.transform.position}" +
+                        string.Concat(i.GetComponentsInChildren<TMP_Text>().Select(t => ", sign: " + t.text)));
+                break;
+            case "cast": Resources.FindObjectsOfTypeAll<Item>().Last(i => i.isActiveAndEnabled && i.GetItemName() == rest).FinishCastPrimary(); break;
+            case "remote":
+                PhotonNetwork.Instantiate("0_Items/" + rest, new Vector3(0f, 0f, -3f), Quaternion.identity).GetComponent<Item>().SetItemInstanceDataRPC(
+                    (ItemInstanceData)PhotonNetwork.SentRpcs.Last(r => r.Method == nameof(Item.SetItemInstanceDataRPC)).Args[0]);
+                break;
+            case "voicestate":
+                var voice = Character.AllCharacters.First(c => c.characterName == rest).GetComponent<CharacterVoiceHandler>();
+                Console.WriteLine($"{rest}: transmitting {voice.transmitting}, muted {voice.GetComponent<AudioSource>().mute}");
+                break;
+            case "loot":
+                foreach (var pool in LootData.AllSpawnWeightData) Console.WriteLine(pool.Key + ": " + string.Join(", ", pool.Value.Select(p => $"#{p.Key}={p.Value}")));
+                break;
             case "land": Character.AllCharacters.First(c => c.characterName == pair[0]).refs.movement.Land(float.Parse(pair[1])); break;
             default: return false;
         }

@@ -192,6 +192,7 @@ public class CharacterVoiceHandler : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (m_Recorder != null) m_Recorder.TransmitEnabled = true; // the game keeps the voice on each frame
         m_currentlyTransmitting = m_Recorder != null && m_Recorder.TransmitEnabled;
         transmitting = m_currentlyTransmitting;
         if (m_source != null) m_source.mute = false;
@@ -249,8 +250,9 @@ public class AudioLevels : MonoBehaviour
     public static float GetPlayerLevel(string userId) => PlayerLevels.TryGetValue(userId ?? string.Empty, out float level) ? level : 0.5f;
     public static void SetPlayerLevel(string userId, float level) => PlayerLevels[userId] = level;
 
+    /// <summary>Lays out the menu's controller navigation in the frame after it opens.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnEnable() => InitNavigation();
+    private void OnEnable() => Invoke(nameof(InitNavigation), 0f);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitNavigation() { }

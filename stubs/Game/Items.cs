@@ -31,6 +31,7 @@ public sealed class ItemInstanceData
 public sealed class ItemUIData
 {
     public string itemName;
+    public string mainInteractPrompt;
     public Texture2D icon;
 }
 
@@ -78,12 +79,6 @@ public partial class LootData : MonoBehaviour
 {
     public SpawnPool spawnLocations;
     public Rarity Rarity;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void PopulateLootData() { }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void ValidateSpawnPoolDictionary(Dictionary<ushort, int> spawnPool) { }
 }
 
 /// <summary>Every item the game knows, by id; its prefabs are in Photon's pool as "0_Items/" + name.</summary>

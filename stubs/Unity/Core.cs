@@ -17,7 +17,7 @@ namespace UnityEngine
         internal int Id = ++_nextId;
         internal bool Destroyed;
 
-        public string name { get; set; } = string.Empty;
+        public virtual string name { get; set; } = string.Empty;
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => Id;
 
@@ -251,6 +251,8 @@ namespace UnityEngine
         private GameObject _gameObject;
         internal void Attach(GameObject owner) { _gameObject = owner; name = owner.name; }
         public GameObject gameObject => _gameObject;
+        /// <summary>A component's name is its GameObject's.</summary>
+        public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
         public Transform transform => _gameObject.transform;
         public string tag => _gameObject.tag;
         public T GetComponent<T>() => _gameObject.GetComponent<T>();

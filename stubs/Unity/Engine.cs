@@ -11,7 +11,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum FontStyle { Normal, Bold }
-    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum TextAnchor { UpperLeft, MiddleCenter, UpperCenter }
     public enum CursorLockMode { None, Locked, Confined }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum KeyCode { None, Escape, Return, Space, Alpha1, N, M, U, F8, LeftControl, RightControl }

@@ -81,6 +81,8 @@ namespace UnityEngine
         public static void Box(Rect rect, string text, GUIStyle style = null) => Label(text);
         public static void DrawTexture(Rect rect, Texture texture) => Record("[" + texture?.name + "]");
         public static void DragWindow(Rect rect) { }
+        public static void SetNextControlName(string name) { }
+        public static void FocusControl(string name) { }
 
         internal static void Label(string text) { Record(text); _lastLabel = text ?? string.Empty; }
 
