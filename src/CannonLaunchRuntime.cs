@@ -33,11 +33,8 @@ internal sealed class CannonLaunchRuntime : MonoBehaviour
     }
 
     /// <summary>The nickname, else the character name, of the actor's character.</summary>
-    private static string BestName(int actorNumber)
-    {
-        if (!PlayerHandler.TryGetCharacter(actorNumber, out Character character) || character == null)
-            return "Player " + actorNumber;
-        string nickName = character.photonView?.Owner?.NickName;
-        return string.IsNullOrWhiteSpace(nickName) ? character.characterName : nickName;
-    }
+    private static string BestName(int actorNumber) =>
+        PlayerHandler.TryGetCharacter(actorNumber, out Character character) && character != null
+            ? BanishmentController.GetBestName(character)
+            : "Player " + actorNumber;
 }

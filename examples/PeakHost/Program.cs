@@ -235,6 +235,8 @@ public static class Host
         Resources.FindObjectsOfTypeAll<Button>().First(b => b.isActiveAndEnabled && b.interactable &&
             (b.name == nameOrLabel || b.GetComponentInChildren<TMP_Text>()?.text == nameOrLabel)).onClick.Invoke();
 
+    private static Character Named(string name) => Character.AllCharacters.First(c => c.characterName == name);
+
     /// <summary>One command of the start's script; false when it is not one.</summary>
     public static bool Command(string line)
     {
@@ -280,9 +282,9 @@ public static class Host
                 Console.WriteLine($"Voice #{v[0]}, last 0.5 s: sent {Db(sent)}, played {Db(played)}, peak {played.Max(Math.Abs):0.00}");
                 break;
             case "unlink": GameObject.Find("Speaker " + rest).GetComponent<Speaker>().Unlink(); Object.Destroy(GameObject.Find("Speaker " + rest)); break;
-            case "die": Character.AllCharacters.First(c => c.characterName == rest).Die(); break;
-            case "spectate": MainCameraMovement.specCharacter = Character.AllCharacters.First(c => c.characterName == rest); break;
-            case "revive": Character.AllCharacters.First(c => c.characterName == rest).Revive(); break;
+            case "die": Named(rest).Die(); break;
+            case "spectate": MainCameraMovement.specCharacter = Named(rest); break;
+            case "revive": Named(rest).Revive(); break;
             case "items":
                 foreach (Item i in Resources.FindObjectsOfTypeAll<Item>().Where(i => i.isActiveAndEnabled))
                     Console.WriteLine($"{i.GetItemName()} #{i.itemID} view {i.photonView.ViewID} at {i.transform.position}" +
@@ -294,13 +296,13 @@ public static class Host
                     (ItemInstanceData)PhotonNetwork.SentRpcs.Last(r => r.Method == nameof(Item.SetItemInstanceDataRPC)).Args[0]);
                 break;
             case "voicestate":
-                var voice = Character.AllCharacters.First(c => c.characterName == rest).GetComponent<CharacterVoiceHandler>();
+                var voice = Named(rest).GetComponent<CharacterVoiceHandler>();
                 Console.WriteLine($"{rest}: transmitting {voice.transmitting}, muted {voice.GetComponent<AudioSource>().mute}");
                 break;
             case "loot":
                 foreach (var pool in LootData.AllSpawnWeightData) Console.WriteLine(pool.Key + ": " + string.Join(", ", pool.Value.Select(p => $"#{p.Key}={p.Value}")));
                 break;
-            case "land": Character.AllCharacters.First(c => c.characterName == pair[0]).refs.movement.Land(float.Parse(pair[1])); break;
+            case "land": Named(pair[0]).refs.movement.Land(float.Parse(pair[1])); break;
             default: return false;
         }
         return true;
