@@ -25,6 +25,7 @@ namespace PeakTwitchIntegration
         private int _visualizedActor = int.MinValue;
         private GameObject _portraitRoot;
         private RawImage _facePlate;
+        private Texture2D _facePlateTexture;
         private RawImage _leftEye;
         private RawImage _rightEye;
         private RawImage _mouth;
@@ -84,6 +85,13 @@ namespace PeakTwitchIntegration
             }
 
             base.OnDisable();
+        }
+
+        private void OnDestroy()
+        {
+            // HideAndDontSave keeps the face plate texture alive past the sign unless it is
+            // destroyed with it.
+            Destroy(_facePlateTexture);
         }
 
         /// <summary>
@@ -150,7 +158,7 @@ namespace PeakTwitchIntegration
             Transform seal = transform.Find("Banishment Cross Visual/Ghost seal");
             // Falls back to the item root when the seal child is missing, so the portrait still
             // gets built.
-            Transform parent = seal?.parent ?? transform;
+            Transform parent = seal ?? transform;
 
             _portraitRoot = new GameObject(
                 "Bound Ghost Portrait",
@@ -179,7 +187,7 @@ namespace PeakTwitchIntegration
                 "Face plate",
                 new Vector2(0f, 10f),
                 new Vector2(52f, 52f));
-            _facePlate.texture = CreateDiscTexture();
+            _facePlate.texture = _facePlateTexture = CreateDiscTexture();
 
             _leftEye = CreateRawImage(
                 _portraitRoot.transform,

@@ -138,8 +138,8 @@ internal static class MainMenuTwitchIntegrationPatch
 		var innerPolygon = new[]
 		{
 			new Vector2(48f, 208f), new Vector2(200f, 208f), new Vector2(200f, 104f),
-			new Vector2(164f, 68f), new Vector2(112f, 68f), new Vector2(76f, 32f),
-			new Vector2(76f, 68f), new Vector2(48f, 68f),
+			new Vector2(164f, 68f), new Vector2(136f, 68f), new Vector2(100f, 32f),
+			new Vector2(100f, 68f), new Vector2(48f, 68f),
 		};
 
 		// Paint order matters: each later layer overwrites the earlier one, so the eyes stay

@@ -61,6 +61,7 @@ public sealed class BanishmentTests : PluginTest
         Assert.False(voice.transmitting);
         Assert.True(alice.GetComponent<AudioSource>().mute);
         Assert.Equal(new[] { "ALICE" }, SignTexts(cross));
+        Assert.Same(cross.transform.Find("Banishment Cross Visual/Ghost seal"), cross.GetComponentInChildren<Canvas>().transform.parent);
         Assert.True(Logged("binds the ghost of Alice"));
 
         // Another client's copy of the cross receives the data its owner sent.
