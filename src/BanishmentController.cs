@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
@@ -179,7 +178,7 @@ internal sealed class BanishmentController : MonoBehaviour
     private static bool TryFindDeadPlayer(string requested, out Character ghost, out string problem)
     {
         ghost = null;
-        string wanted = Normalize(requested);
+        string wanted = CannonLaunchController.NormalizeName(requested);
         if (wanted.Length == 0)
         {
             problem = "Enter the name of a dead player.";
@@ -187,7 +186,8 @@ internal sealed class BanishmentController : MonoBehaviour
         }
 
         List<Character> found = Character.AllCharacters.Where(c => c != null && !c.isBot && !c.isZombie && !c.isScoutmaster &&
-            (Normalize(c.characterName) == wanted || Normalize(c.photonView?.Owner?.NickName) == wanted)).ToList();
+            (CannonLaunchController.NormalizeName(c.characterName) == wanted ||
+             CannonLaunchController.NormalizeName(c.photonView?.Owner?.NickName) == wanted)).ToList();
         if (found.Count != 1)
         {
             problem = found.Count == 0
@@ -199,13 +199,6 @@ internal sealed class BanishmentController : MonoBehaviour
         ghost = found[0];
         problem = ghost.data.dead ? string.Empty : GetBestName(ghost) + " is alive; only a dead player's ghost can be bound.";
         return ghost.data.dead;
-    }
-
-    private static string Normalize(string name)
-    {
-        string value = (name ?? string.Empty).Trim();
-        while (value.StartsWith("@", StringComparison.Ordinal)) value = value.Substring(1).TrimStart();
-        return value.ToUpperInvariant();
     }
 
     private void OnGUI()
@@ -232,9 +225,7 @@ internal sealed class BanishmentController : MonoBehaviour
     /// <summary>The settings window's opaque dark green look.</summary>
     private static GUIStyle CreateWindowStyle()
     {
-        var background = new Texture2D(1, 1) { name = "Banishment window", hideFlags = HideFlags.HideAndDontSave };
-        background.SetPixel(0, 0, new Color32(16, 31, 27, 255));
-        background.Apply(false, true);
+        Texture2D background = TwitchIntegrationMenuController.MakeSolidTexture("Banishment window", new Color32(16, 31, 27, 255));
         var style = new GUIStyle(GUI.skin.window) { fontStyle = FontStyle.Bold, padding = new RectOffset(16, 16, 30, 14) };
         style.normal.background = style.onNormal.background = background;
         style.normal.textColor = new Color(0.78f, 1f, 0.88f, 1f);

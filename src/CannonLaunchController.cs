@@ -430,7 +430,7 @@ namespace PeakTwitchIntegration
             return false;
         }
 
-        private static string NormalizeName(string name)
+        internal static string NormalizeName(string name)
         {
             string value = (name ?? string.Empty).Trim();
             while (value.StartsWith("@", StringComparison.Ordinal))

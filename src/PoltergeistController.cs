@@ -148,7 +148,7 @@ internal sealed class PoltergeistController : MonoBehaviour
         string item = _random.NextDouble() < MythicChance ? MythicItem : UsefulGear[_random.Next(UsefulGear.Length)];
         _help = new Result { Effect = Effect.Item, Title = item, Icon = ItemIcon(item) };
         if (_random.NextDouble() * 100.0 < EffectiveZombieAmbushChancePercent)
-            _harm = new Result { Effect = Effect.ZombieAmbush, Title = "Zombie Ambush", Icon = _zombieIcon ??= MakeSolidTexture("Zombie Ambush icon", new Color32(74, 110, 40, 255)) };
+            _harm = new Result { Effect = Effect.ZombieAmbush, Title = "Zombie Ambush", Icon = _zombieIcon ??= TwitchIntegrationMenuController.MakeSolidTexture("Zombie Ambush icon", new Color32(74, 110, 40, 255)) };
         else if (_random.Next(2) == 0)
             _harm = new Result { Effect = Effect.KnockDown, Title = "Knock-down", Icon = ItemIcon("Rope Spool") };
         else
@@ -235,8 +235,8 @@ internal sealed class PoltergeistController : MonoBehaviour
     private void EnsureStyles()
     {
         if (_textStyle != null) return;
-        _greenBackground = MakeSolidTexture("Poltergeist helpful card", new Color32(24, 96, 52, 235));
-        _redBackground = MakeSolidTexture("Poltergeist harmful card", new Color32(118, 28, 28, 235));
+        _greenBackground = TwitchIntegrationMenuController.MakeSolidTexture("Poltergeist helpful card", new Color32(24, 96, 52, 235));
+        _redBackground = TwitchIntegrationMenuController.MakeSolidTexture("Poltergeist harmful card", new Color32(118, 28, 28, 235));
         _greenStyle = CardStyle(_greenBackground);
         _redStyle = CardStyle(_redBackground);
         _textStyle = new GUIStyle(GUI.skin.label) { wordWrap = true, alignment = TextAnchor.UpperCenter, fontStyle = FontStyle.Bold };
@@ -249,14 +249,6 @@ internal sealed class PoltergeistController : MonoBehaviour
         style.normal.background = background;
         style.normal.textColor = Color.white;
         return style;
-    }
-
-    private static Texture2D MakeSolidTexture(string textureName, Color32 color)
-    {
-        var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = textureName, hideFlags = HideFlags.HideAndDontSave };
-        texture.SetPixel(0, 0, color);
-        texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-        return texture;
     }
 
     private void OnDestroy()

@@ -208,7 +208,7 @@ namespace PeakTwitchIntegration
         /// Builds a 1x1 opaque texture for use as a style background. HideAndDontSave keeps it out
         /// of scene unloads, so OnDestroy must free it explicitly.
         /// </summary>
-        private static Texture2D MakeSolidTexture(string textureName, Color32 color)
+        internal static Texture2D MakeSolidTexture(string textureName, Color32 color)
         {
             Texture2D texture = new Texture2D(1, 1, TextureFormat.RGBA32, false)
             {
