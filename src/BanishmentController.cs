@@ -11,7 +11,7 @@ namespace PeakTwitchIntegration;
 /// </summary>
 internal sealed class BanishmentController : MonoBehaviour
 {
-    private const ushort CrossItemId = 64871;
+    internal const ushort CrossItemId = 64871;
     private const string CrossName = "Banishment Cross";
     private const string NameControl = "BanishmentName";
     private const int WindowId = 781301;

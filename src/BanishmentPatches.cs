@@ -38,13 +38,13 @@ namespace PeakTwitchIntegration
     internal static class BanishmentCrossCookingPatch
     {
         /// <summary>
-        /// Skipping the cooked update for item 64871 keeps that item from being cooked; everything
+        /// Skipping the cooked update for the Banishment Cross keeps it from being cooked; everything
         /// else cooks as usual.
         /// </summary>
         private static bool Prefix(ItemCooking __instance)
         {
             Item item = __instance != null ? __instance.GetComponent<Item>() : null;
-            return item == null || item.itemID != 64871;
+            return item == null || item.itemID != BanishmentController.CrossItemId;
         }
     }
 
