@@ -264,7 +264,7 @@ internal sealed class TeammatePushController : MonoBehaviour
     {
         target = null;
         // Range is clamped to 1–1.5 units regardless of the configured value.
-        var hits = Physics.RaycastAll(origin, direction, Mathf.Clamp(range, 1f, 1.5f), ~4,
+        var hits = Physics.RaycastAll(origin, direction, Mathf.Clamp(range, 1f, 1.5f), Physics.DefaultRaycastLayers,
             QueryTriggerInteraction.Ignore);
         // RaycastAll returns hits unordered, so they are sorted nearest first to find the first
         // obstruction.
@@ -277,7 +277,7 @@ internal sealed class TeammatePushController : MonoBehaviour
             // Non-character colliders right at the camera are skipped; anything further blocks the push.
             if (candidate == null)
             {
-                if (!(hit.distance < 0.35f)) return false;
+                if (hit.distance >= 0.35f) return false;
                 continue;
             }
             var candidateIsDeveloperTestBot = candidate.GetComponent<DeveloperTestBotMarker>() != null;
