@@ -124,7 +124,7 @@ internal static class VoiceBalanceMenuInstaller
 
         // The lowest visible remote player row links down into this row; when there is none, up
         // from this row leads nowhere.
-        Selectable original = audioLevels.sliders
+        Selectable lowestPlayerRow = audioLevels.sliders
             .Where(slider => slider != null && slider.isActiveAndEnabled && !slider.isLocal)
             .Select(slider => slider.ParentContainer?.MySelectable)
             .Where(selectable => selectable != null)
@@ -132,18 +132,18 @@ internal static class VoiceBalanceMenuInstaller
         Selectable rowSelectable = row.Container.MySelectable;
         Button resumeButton = mainPage.resumeButton;
 
-        if (original != null)
+        if (lowestPlayerRow != null)
         {
-            Navigation originalNavigation = original.navigation;
-            originalNavigation.selectOnDown = rowSelectable;
-            original.navigation = originalNavigation;
+            Navigation lowestPlayerRowNavigation = lowestPlayerRow.navigation;
+            lowestPlayerRowNavigation.selectOnDown = rowSelectable;
+            lowestPlayerRow.navigation = lowestPlayerRowNavigation;
         }
 
         // Explicit links on the row, its slider and its toggle stop automatic navigation from
         // skipping past them; down and left go to resume.
         Navigation rowNavigation = rowSelectable.navigation;
         rowNavigation.mode = Navigation.Mode.Explicit;
-        rowNavigation.selectOnUp = original;
+        rowNavigation.selectOnUp = lowestPlayerRow;
         rowNavigation.selectOnDown = resumeButton;
         rowNavigation.selectOnLeft = resumeButton;
         rowNavigation.selectOnRight = row.ToggleButton;
@@ -151,14 +151,14 @@ internal static class VoiceBalanceMenuInstaller
 
         Navigation sliderNavigation = row.LevelSlider.navigation;
         sliderNavigation.mode = Navigation.Mode.Explicit;
-        sliderNavigation.selectOnUp = original;
+        sliderNavigation.selectOnUp = lowestPlayerRow;
         sliderNavigation.selectOnDown = resumeButton;
         sliderNavigation.selectOnRight = row.ToggleButton;
         row.LevelSlider.navigation = sliderNavigation;
 
         Navigation toggleNavigation = row.ToggleButton.navigation;
         toggleNavigation.mode = Navigation.Mode.Explicit;
-        toggleNavigation.selectOnUp = original;
+        toggleNavigation.selectOnUp = lowestPlayerRow;
         toggleNavigation.selectOnDown = resumeButton;
         toggleNavigation.selectOnLeft = row.LevelSlider;
         row.ToggleButton.navigation = toggleNavigation;
