@@ -515,8 +515,8 @@ namespace PeakTwitchIntegration
             GUILayout.Label("POLTERGEIST");
             GUILayout.Label("Every three minutes by default, ghosts get a 45-second choice: a green helpful action with N or a red harmful action with M. The question, PEAK item icon and key appear on each card.");
 
-            bool polterEnabled = GUI.enabled;
-            GUI.enabled = polterEnabled && Plugin.CanEditPoltergeistSettings;
+            bool poltergeistFieldEnabled = GUI.enabled;
+            GUI.enabled = poltergeistFieldEnabled && Plugin.CanEditPoltergeistSettings;
             bool poltergeistEnabled = GUILayout.Toggle(
                 Plugin.EffectivePoltergeistEnabled,
                 Plugin.EffectivePoltergeistEnabled ? "ENABLED" : "DISABLED");
@@ -535,7 +535,7 @@ namespace PeakTwitchIntegration
                 Plugin.SetPoltergeistIntervalMinutes(newInterval);
             }
 
-            GUI.enabled = polterEnabled;
+            GUI.enabled = poltergeistFieldEnabled;
             GUILayout.Label(Plugin.PoltergeistSettingsStatus);
             GUILayout.Label("Use Ctrl+N/M to keep one offered result in the ghost slot, then press 1 to use it later; saving again replaces it. Curated useful gear and mythical items are exceptionally rare. Each player needs version 0.9.3.");
             GUILayout.Label("Banishment Cross: one always appears at the beach and Rare copies can be found in luggage. Hold it and use primary action, then enter the exact name of a dead player. The bound ghost cannot use Poltergeist until revived.");
