@@ -169,7 +169,7 @@ namespace PeakTwitchIntegration
             // local Z; model Y maps to local -Y after the cross's -90 degree
             // rotation.
             _portraitRoot.transform.localPosition = Vector3.zero;
-            _portraitRoot.transform.localRotation = Quaternion.Euler(0f, 0f, 0f);
+            _portraitRoot.transform.localRotation = Quaternion.identity;
             // A world-space canvas in pixel units is scaled down 1000x; the 240x280 root becomes
             // roughly 0.24 by 0.28 world units.
             _portraitRoot.transform.localScale = Vector3.one * 0.001f;
