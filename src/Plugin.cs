@@ -128,7 +128,8 @@ namespace PeakTwitchIntegration
 
         internal static void SetLocalTeammatePushForce(float value)
         {
-            TeammatePushForceConfig.Value = Math.Max(200f, Math.Min(800f, value));
+            TeammatePushForceConfig.Value = Math.Max(TeammatePushController.MinimumPushForce,
+                Math.Min(TeammatePushController.MaximumPushForce, value));
         }
 
         internal static void SetDeveloperToolsEnabled(bool value) => DeveloperToolsEnabledConfig.Value = value;
@@ -272,7 +273,7 @@ namespace PeakTwitchIntegration
                 new ConfigDescription("Maximum distance in metres for pushing a teammate.", new AcceptableValueRange<float>(1f, 1.5f)));
             TeammatePushForceConfig = Config.Bind("Teammate Push", "ForwardForce", 400f,
                 new ConfigDescription("Preferred host-wide forward shove acceleration. The lobby host synchronizes 200-800 to modded clients.",
-                    new AcceptableValueRange<float>(200f, 800f)));
+                    new AcceptableValueRange<float>(TeammatePushController.MinimumPushForce, TeammatePushController.MaximumPushForce)));
             TeammatePushLiftConfig = Config.Bind("Teammate Push", "UpwardForce", 30f,
                 new ConfigDescription("Small upward acceleration that helps the pushed teammate clear the ground.",
                     new AcceptableValueRange<float>(0f, 100f)));

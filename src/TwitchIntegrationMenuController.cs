@@ -497,7 +497,7 @@ namespace PeakTwitchIntegration
             GUI.enabled = pushFieldEnabled && Plugin.CanEditTeammatePushForce;
             float oldPushForce = Plugin.EffectiveTeammatePushForce;
             // Snapped to steps of 25 between 200 and 800; 12.5 is half a step.
-            float newPushForce = Mathf.Round(GUILayout.HorizontalSlider(oldPushForce, 200f, 800f) / 25f) * 25f;
+            float newPushForce = Mathf.Round(GUILayout.HorizontalSlider(oldPushForce, TeammatePushController.MinimumPushForce, TeammatePushController.MaximumPushForce) / 25f) * 25f;
 
             if (Plugin.CanEditTeammatePushForce && Mathf.Abs(newPushForce - oldPushForce) >= 12.5f)
             {
